@@ -110,7 +110,7 @@ public class EventCorrelator
         // Must involve a network event, an AMSI alert, a LOLBin or an injection
         bool hasNetwork   = chain.Any(n => n.HasEventType(SecurityEventType.NetworkConnection));
         bool hasAmsi      = chain.Any(n => n.HasEventType(SecurityEventType.AmsiAlert));
-        bool hasLolbin    = chain.Any(n => n.HasEventType(SecurityEventType.LolbinDetected));
+        bool hasLolbin    = chain.Any(n => n.HasEventType(SecurityEventType.LolbinExecution));
         bool hasInjection = chain.Any(n => n.HasEventType(SecurityEventType.InjectionDetected));
 
         // Score alone is not enough. At least one of these four event types must be somewhere in

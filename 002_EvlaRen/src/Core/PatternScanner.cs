@@ -111,7 +111,7 @@ public static class PatternScanner
             [J("Thom", J("as ", "VERLAAN")), J("mimi", "katz")]),
         new("WannaCry",
             J("Wanna", "Cry Ransomware"),
-            [J("WNcry", "@2ol7"), "@WanaDecryptor@", J("WANNA", "CRY"), "taskdl.exe", "m_dutch.wnry", J("wanna ", "decryptor")]),
+            [J("wncry", "@2ol7"), "@wanadecryptor@", J("wanna", "cry"), "taskdl.exe", "m_dutch.wnry", J("wanna ", "decryptor")]),
         new(J("Cobalt", " Strike"),
             J("Cobalt", " Strike Beacon"),
             [J("reflect", "iveloader"), J("sleep", "_mask"), J("malle", J("able ", "c2")), J("beacon.", "x64.dll"), J("cs_", "beacon")],

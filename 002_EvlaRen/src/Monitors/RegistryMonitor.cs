@@ -3,7 +3,6 @@ using Microsoft.Diagnostics.Tracing;
 using Microsoft.Diagnostics.Tracing.Parsers;
 using Microsoft.Diagnostics.Tracing.Session;
 using EvlaRen.Core;
-using EvlaRen.Data;
 using EvlaRen.IPC;
 using EvlaRen.Models;
 

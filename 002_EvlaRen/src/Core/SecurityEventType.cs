@@ -1,0 +1,11 @@
+namespace EvlaRen.Core;
+
+public enum SecurityEventType
+{
+    ProcessCreate,
+    SuspiciousProcess,
+    LolbinExecution,
+    AmsiAlert,
+    InjectionDetected,
+    NetworkConnection,
+}
