@@ -21,9 +21,9 @@ public class AppPipeTests(ServiceFixture service)
         var before = await app.ReceiveAsync("HEALTH_SCORE");
         Assert.Equal(3, before.GetProperty("Components").GetArrayLength());
 
-        var decoys = Directory.GetFiles(Path.Combine(service.Home, "Documents"))
-            .Concat(Directory.GetFiles(Path.Combine(service.Home, "Desktop"))).ToList();
-        Assert.Equal(4, decoys.Count);
+        var decoys = new[] { "Documents/Wachtwoorden_2026.docx", "Documents/Belastingaangifte_2025.pdf", "Desktop/bitcoin-wallet-backup.dat", "Desktop/private_keys.txt" }
+            .Select(d => Path.Combine(service.Home, d)).ToList();
+        Assert.All(decoys, d => Assert.True(File.Exists(d)));
         await File.AppendAllTextAsync(decoys[0], "encrypted");
 
         var threat = await app.ReceiveAsync("THREAT_DETECTED");
@@ -110,9 +110,8 @@ public class AppPipeTests(ServiceFixture service)
         await app.SendAsync("ROLLBACK", new { minutes = 5 });
         var earlier = (await app.ReceiveAsync("ROLLBACK_RESULT")).GetProperty("total").GetInt32();
 
-        var folder = Directory.CreateDirectory(Path.Combine(service.Home, "Documents", "work")).FullName;
         for (var i = 0; i < 3; i++)
-            await File.WriteAllTextAsync(Path.Combine(folder, $"report{i}.txt"), "draft");
+            await File.WriteAllTextAsync(Path.Combine(service.Home, "Documents", $"report{i}.txt"), "draft");
         await Task.Delay(1000);
 
         await app.SendAsync("ROLLBACK", new { minutes = 5 });

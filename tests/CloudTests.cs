@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using EvlaRen.AI;
 using EvlaRen.Core;
 using EvlaRen.Models;
@@ -22,11 +24,11 @@ public class CloudTests(ServiceFixture service)
     [Fact]
     public async Task ThreatEngine_ChecksLocalListThenCloud()
     {
-        var listed = Path.Combine(service.Root, "listed.bin");
-        await File.WriteAllTextAsync(listed, "listed sample " + Guid.NewGuid());
-        await File.WriteAllTextAsync(service.HashList, $"{ThreatEngine.ComputeSha256(listed)} Test.CloudLabel\n");
+        var listed = "listed sample " + Guid.NewGuid();
+        var hash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(listed)));
+        await File.WriteAllTextAsync(service.HashList, $"{hash} Test.CloudLabel\n");
 
-        var cloud = await AnalyzeFileAsync("listed.bin", await File.ReadAllTextAsync(listed));
+        var cloud = await AnalyzeFileAsync("listed.bin", listed);
         Assert.Contains("MalwareBazaar: Test.CloudLabel", cloud.Indicators);
         Assert.True(cloud.CloudChecked);
 

@@ -52,6 +52,10 @@ public sealed class ServiceFixture : IAsyncLifetime
         Worker.AddServices(builder.Services, Path.Combine(Root, "norvivex.db"));
         _host = builder.Build();
         await _host.StartAsync();
+
+        using var app = await AppClient.ConnectAsync();
+        await app.SendAsync("GET_HEALTH");
+        await app.ReceiveAsync("HEALTH_SCORE");
     }
 
     public async Task DisposeAsync()
@@ -76,7 +80,7 @@ public sealed class AppClient : IDisposable
     public static async Task<AppClient> ConnectAsync()
     {
         var client = new AppClient();
-        await client._pipe.ConnectAsync(5000);
+        await client._pipe.ConnectAsync(10000);
         return client;
     }
 

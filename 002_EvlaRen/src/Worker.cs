@@ -67,8 +67,6 @@ public class Worker : BackgroundService
     {
         WscRegistrar.Register(_logger);
 
-        _pipe.RequestHandler = HandleRequestAsync;
-        await _pipe.StartAsync(ct);
         await _services.GetRequiredService<AmsiPipeServer>().StartAsync(ct);
 
         _correlator.Start();
@@ -83,6 +81,10 @@ public class Worker : BackgroundService
 
         _services.GetRequiredService<HoneypotMonitor>().Initialize();
         WatchUserFolders();
+
+        // The app is served last, so its first answer means every part has started.
+        _pipe.RequestHandler = HandleRequestAsync;
+        await _pipe.StartAsync(ct);
 
         _logger.LogInformation("EvlaRen service started");
     }
