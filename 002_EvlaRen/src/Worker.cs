@@ -139,7 +139,6 @@ public class Worker : BackgroundService
     {
         var payload = request.Payload is JsonElement element ? element : default;
 
-        object? reply;
         switch (request.Type)
         {
             case "GET_HEALTH":
@@ -157,19 +156,17 @@ public class Worker : BackgroundService
                 await _rollback.RollbackAsync(DateTime.UtcNow.AddMinutes(-payload.GetProperty("minutes").GetDouble()));
                 return null;
             case "EXPLAIN_PROCESS":
-                reply = LocalThreatAI.ExplainProcess(
+                return Reply("PROCESS_EXPLANATION", LocalThreatAI.ExplainProcess(
                     payload.GetProperty("name").GetString()!,
                     payload.GetProperty("path").GetString()!,
                     payload.GetProperty("isSigned").GetBoolean(),
-                    payload.GetProperty("publisher").GetString()!);
-                return Reply("PROCESS_EXPLANATION", reply);
+                    payload.GetProperty("publisher").GetString()!));
             case "EXPLAIN_CONNECTION":
-                reply = LocalThreatAI.ExplainConnection(
+                return Reply("CONNECTION_EXPLANATION", LocalThreatAI.ExplainConnection(
                     payload.GetProperty("processName").GetString()!,
                     payload.GetProperty("remoteIp").GetString()!,
                     payload.GetProperty("remotePort").GetInt32(),
-                    payload.GetProperty("status").GetString()!);
-                return Reply("CONNECTION_EXPLANATION", reply);
+                    payload.GetProperty("status").GetString()!));
             case "SET_PROTECTION":
                 _processMonitor.IsEnabled = payload.GetProperty("enabled").GetBoolean();
                 _logger.LogInformation("Protection {State}", _processMonitor.IsEnabled ? "enabled" : "disabled");
