@@ -104,6 +104,20 @@ public sealed class SolviLorProvider : IAntimalwareProvider
         // Nothing per-session to close.
     }
 
+    /// <summary>
+    /// Called by the COM host on regsvr32. AMSI loads only the providers listed under this key.
+    /// </summary>
+    [ComRegisterFunction]
+    public static void RegisterAmsiProvider(Type type) =>
+        Microsoft.Win32.Registry.LocalMachine.CreateSubKey($@"SOFTWARE\Microsoft\AMSI\Providers\{{{ProviderClsid}}}").Dispose();
+
+    /// <summary>
+    /// Called by the COM host on regsvr32 /u.
+    /// </summary>
+    [ComUnregisterFunction]
+    public static void UnregisterAmsiProvider(Type type) =>
+        Microsoft.Win32.Registry.LocalMachine.DeleteSubKey($@"SOFTWARE\Microsoft\AMSI\Providers\{{{ProviderClsid}}}", throwOnMissingSubKey: false);
+
     // -------------------------------------------------------------------
     // Reading script content out of the COM stream
     // -------------------------------------------------------------------
