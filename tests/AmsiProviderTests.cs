@@ -1,3 +1,4 @@
+using System.Text;
 using EvlaRen.Core;
 using EvlaRen.IPC;
 using Microsoft.Extensions.DependencyInjection;
@@ -9,9 +10,9 @@ namespace Security.Tests;
 
 public class AmsiProviderTests
 {
-    internal static AmsiResult Scan(string script)
+    internal static AmsiResult Scan(string script, Encoding? encoding = null)
     {
-        using var stream = new ScriptStream(script, "PowerShell", "test.ps1");
+        using var stream = new ScriptStream(script, "PowerShell", "test.ps1", encoding);
         IAntimalwareProvider provider = new SolviLorProvider();
         Assert.Equal(0, provider.Scan(stream, out var result));
         return result;
@@ -21,6 +22,7 @@ public class AmsiProviderTests
     public void Scan_DetectsRuleTextAndPassesHarmlessScript()
     {
         Assert.Equal(AmsiResult.Detected, Scan("$x = 1\n" + "Invoke-" + "BloodHound -CollectionMethod All"));
+        Assert.Equal(AmsiResult.Detected, Scan("$x = 1\n" + "Invoke-" + "BloodHound -CollectionMethod All", Encoding.UTF8));
         Assert.Equal(AmsiResult.Clean, Scan("Get-ChildItem C:\\Users | Sort-Object Name"));
     }
 

@@ -4,8 +4,9 @@ using System.Text;
 namespace SolviLor.Example;
 
 /// <summary>
-/// The content stream AMSI hands a provider: the script as UTF-16 bytes, its size, the host's
-/// name and the content's name. It offers no content address, so the provider reads through Read.
+/// The content stream AMSI hands a provider: the script as UTF-16 bytes (or in the encoding
+/// given), its size, the host's name and the content's name. It offers no content address, so
+/// the provider reads through Read.
 /// </summary>
 public sealed class ScriptStream : IAmsiStream, IDisposable
 {
@@ -16,9 +17,9 @@ public sealed class ScriptStream : IAmsiStream, IDisposable
     private readonly IntPtr _appName;
     private readonly IntPtr _contentName;
 
-    public ScriptStream(string script, string appName, string contentName)
+    public ScriptStream(string script, string appName, string contentName, Encoding? encoding = null)
     {
-        _content = Encoding.Unicode.GetBytes(script);
+        _content = (encoding ?? Encoding.Unicode).GetBytes(script);
         _appName = Marshal.StringToHGlobalUni(appName);
         _contentName = Marshal.StringToHGlobalUni(contentName);
     }

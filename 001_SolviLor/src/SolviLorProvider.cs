@@ -158,9 +158,11 @@ public sealed class SolviLorProvider : IAntimalwareProvider
                 {
                     try
                     {
-                        // The direct read converts the byte offset to an address and halves count
-                        // into UTF-16 characters. Any failure falls through to IAmsiStream.Read.
-                        return Marshal.PtrToStringUni(new IntPtr(contentAddress.ToInt64() + (long)position), count / 2);
+                        // The direct read converts the byte offset to an address and copies count
+                        // bytes. Any failure falls through to IAmsiStream.Read.
+                        var direct = new byte[count];
+                        Marshal.Copy(new IntPtr(contentAddress.ToInt64() + (long)position), direct, 0, count);
+                        return DecodeContent(direct);
                     }
                     catch
                     {
@@ -183,17 +185,7 @@ public sealed class SolviLorProvider : IAntimalwareProvider
             {
                 var bytes = new byte[read];
                 Marshal.Copy(buffer, bytes, 0, read);
-                try
-                {
-                    // Encoding.GetString with the default replacement fallback normally
-                    // substitutes invalid data rather than throwing. The UTF-8 branch covers the
-                    // case where it does throw.
-                    return System.Text.Encoding.Unicode.GetString(bytes);
-                }
-                catch
-                {
-                    return System.Text.Encoding.UTF8.GetString(bytes);
-                }
+                return DecodeContent(bytes);
             }
         }
         finally
@@ -233,8 +225,9 @@ public sealed class SolviLorProvider : IAntimalwareProvider
                     {
                         try
                         {
-                            // The size is a byte count; UTF-16 has two bytes per character.
-                            content = Marshal.PtrToStringUni(contentAddress, readSize / 2);
+                            var direct = new byte[readSize];
+                            Marshal.Copy(contentAddress, direct, 0, readSize);
+                            content = DecodeContent(direct);
                         }
                         catch
                         {
@@ -260,16 +253,7 @@ public sealed class SolviLorProvider : IAntimalwareProvider
                     var bytes = new byte[read];
                     Marshal.Copy(buffer, bytes, 0, read);
 
-                    // AMSI content is UTF-16LE for script hosts and UTF-8 for some
-                    // others; try Unicode first and fall back to UTF-8 decoding.
-                    try
-                    {
-                        content = System.Text.Encoding.Unicode.GetString(bytes);
-                    }
-                    catch
-                    {
-                        content = System.Text.Encoding.UTF8.GetString(bytes);
-                    }
+                    content = DecodeContent(bytes);
                 }
             }
             finally
@@ -282,6 +266,16 @@ public sealed class SolviLorProvider : IAntimalwareProvider
         var contentName = ReadStringAttribute(stream, AmsiAttribute.ContentName);
         return (content, appName, contentName);
     }
+
+    /// <summary>
+    /// AMSI content is UTF-16LE for script hosts and UTF-8 for some others. Script text in UTF-16
+    /// holds zero bytes (the high byte of each ASCII character) and UTF-8 text holds none, so that
+    /// decides the decoding; neither decoder throws on the other's bytes.
+    /// </summary>
+    private static string DecodeContent(byte[] bytes) =>
+        Array.IndexOf(bytes, (byte)0) >= 0
+            ? System.Text.Encoding.Unicode.GetString(bytes)
+            : System.Text.Encoding.UTF8.GetString(bytes);
 
     /// <summary>
     /// The attribute value is a pointer to a null-terminated UTF-16 string. A null pointer or a
