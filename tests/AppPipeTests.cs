@@ -64,6 +64,8 @@ public class AppPipeTests(ServiceFixture service)
             AppSettings.Lang = "en";
             await app.SendAsync("EXPLAIN_PROCESS", new { name = "dropper.exe", path = @"C:\Users\a\Downloads\dropper.exe", isSigned = false, publisher = "" });
             Assert.Contains("Downloads folder", (await app.ReceiveAsync("PROCESS_EXPLANATION")).GetString());
+            await app.SendAsync("EXPLAIN_PROCESS", new { name = "chrome.exe", path = @"C:\Users\a\Downloads\chrome.exe", isSigned = false, publisher = "" });
+            Assert.Contains("Downloads folder", (await app.ReceiveAsync("PROCESS_EXPLANATION")).GetString());
             await app.SendAsync("EXPLAIN_CONNECTION", connection);
             Assert.Contains("commonly used by malware", (await app.ReceiveAsync("CONNECTION_EXPLANATION")).GetString());
 

@@ -45,7 +45,9 @@ public class CloudTests(ServiceFixture service)
     {
         using var app = await AppClient.ConnectAsync();
         var bus = service.Services.GetRequiredService<SecurityEventBus>();
-        bus.Publish(new SecurityEvent { Type = SecurityEventType.ProcessCreate, Pid = 5_000_010, ProcessName = "cmd.exe", ThreatScore = 40, Description = "Opdrachtprompt gestart" });
+        // An ancestor whose events have aged out must not become the root of the chain.
+        bus.Publish(new SecurityEvent { Type = SecurityEventType.ProcessCreate, Pid = 5_000_009, ProcessName = "winword.exe", ThreatScore = 10, Timestamp = DateTime.UtcNow.AddMinutes(-11) });
+        bus.Publish(new SecurityEvent { Type = SecurityEventType.ProcessCreate, Pid = 5_000_010, ParentPid = 5_000_009, ProcessName = "cmd.exe", ThreatScore = 40, Description = "Opdrachtprompt gestart" });
         bus.Publish(new SecurityEvent { Type = SecurityEventType.LolbinExecution, Pid = 5_000_011, ParentPid = 5_000_010, ProcessName = "certutil.exe", ThreatScore = 70, Description = "LOLBin misbruik — certutil: Download" });
 
         var assessment = (await app.ReceiveAsync("THREAT_DETECTED")).GetProperty("Assessment");

@@ -79,7 +79,8 @@ public class EventCorrelator
         node.AddEvent(evt);
 
         // Evaluate the chain from the root
-        _ = Task.Run(() => EvaluateChainAsync(evt.Pid));
+        _ = Task.Run(() => EvaluateChainAsync(evt.Pid)).ContinueWith(
+            t => _logger.LogError(t.Exception, "Attack chain evaluation failed"), TaskContinuationOptions.OnlyOnFaulted);
     }
 
     private async Task EvaluateChainAsync(int pid)
@@ -119,9 +120,12 @@ public class EventCorrelator
             return;
 
         // The cooldown is stamped before the AI call, so a chain that was already sent is not sent
-        // again while the call is running. Another task that read the map before this write can
-        // still pass the check.
-        _analyzedRoots[rootPid] = DateTime.UtcNow;
+        // again while the call is running. The stamp only lands if the map still holds what the
+        // check above read, so of several tasks for the same chain only one goes on.
+        var stamped = lastAnalysis == default
+            ? _analyzedRoots.TryAdd(rootPid, DateTime.UtcNow)
+            : _analyzedRoots.TryUpdate(rootPid, DateTime.UtcNow, lastAnalysis);
+        if (!stamped) return;
 
         var chainDescription = BuildChainDescription(chain);
 
@@ -199,11 +203,12 @@ public class EventCorrelator
         var current = pid;
         int guard   = 0;
         // Walks up at most 20 parent links, so a cycle in _parentMap (for example after PID reuse)
-        // cannot loop forever. The climb stops at the first ancestor with no node, so the root is
-        // the highest process that still has tracked activity, not the true process-tree root.
+        // cannot loop forever. The climb stops at the first ancestor with no node or no recent
+        // events, so the root is the highest process that still has recent activity, not the true
+        // process-tree root.
         while (guard++ < 20 && _parentMap.TryGetValue(current, out var parent))
         {
-            if (!_nodes.ContainsKey(parent))
+            if (!_nodes.TryGetValue(parent, out var parentNode) || !parentNode.HasRecentEvents)
                 break;
             current = parent;
         }
@@ -317,7 +322,12 @@ internal class ProcessChainNode
     public void AddEvent(SecurityEvent evt)
     {
         lock (_lock)
+        {
+            // Events that have aged out of the window are dropped, so a long-running process does
+            // not pile them up.
+            _events.RemoveAll(e => e.Timestamp <= DateTime.UtcNow - Window);
             _events.Add(evt);
+        }
     }
 
     public IReadOnlyList<SecurityEvent> RecentEvents

@@ -130,11 +130,12 @@ public class HealthScoreCalculator
             // Check installed update dates via WMI
             using var searcher = new System.Management.ManagementObjectSearcher(
                 "SELECT InstalledOn FROM Win32_QuickFixEngineering");
-            var updates = searcher.Get();
+            using var updates = searcher.Get();
 
             DateTime? lastUpdate = null;
             foreach (System.Management.ManagementObject update in updates)
             {
+                using var _ = update;
                 var dateStr = update["InstalledOn"]?.ToString();
                 // InstalledOn formats vary by machine; entries that fail to parse are skipped
                 // rather than failing the whole check.

@@ -89,10 +89,10 @@ namespace EvlaRen.Core
             var lower = name.ToLowerInvariant();
             var pathLower = (path ?? "").ToLowerInvariant();
 
-            // A hit here depends on the name alone; the path is never consulted for known names.
-            // It returns before any of the folder checks below, so a listed name is always
-            // described from this table.
-            if (KnownSafeProcesses.TryGetValue(lower, out var safe))
+            // A listed name is described from this table only when it is signed or no path is
+            // known. An unsigned file with a listed name goes through the folder and signature
+            // checks below, so a copy in Temp or Downloads is not called safe.
+            if (KnownSafeProcesses.TryGetValue(lower, out var safe) && (isSigned || pathLower.Length == 0))
                 return L.T(safe.nl, safe.en);
 
             // Folder tests are plain substring checks on the lowercased path with backslash

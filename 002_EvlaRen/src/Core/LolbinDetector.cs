@@ -151,7 +151,7 @@ public static class LolbinDetector
         if (cmd.Contains("process") && cmd.Contains("call") && cmd.Contains("create"))
             return new LolbinMatch("wmic", "WMI Process Creation", 85,
                 "wmic maakt nieuw proces aan via WMI — typisch voor malware-staging of laterale beweging");
-        if (cmd.Contains("node:") && HasRemoteUrl(cmd))
+        if (cmd.Contains("node:"))
             return new LolbinMatch("wmic", "Remote WMI Execution", 80,
                 "wmic voert commando uit op remote host");
         return null;

@@ -20,6 +20,7 @@ public class HoneypotMonitor : IDisposable
     private readonly List<FileSystemWatcher> _watchers = new();
     private readonly Dictionary<string, string> _baselineHashes = new();
     private DateTime _lastTriggerAt = DateTime.MinValue;
+    private readonly object _triggerLock = new();
 
     public HoneypotMonitor(ILogger<HoneypotMonitor> logger, PipeServer pipe, RansomwareGuard guard)
     {
@@ -150,55 +151,68 @@ public class HoneypotMonitor : IDisposable
 
     private async void OnHoneypotEvent(object sender, FileSystemEventArgs e)
     {
-        if (DateTime.UtcNow - _lastTriggerAt < TimeSpan.FromSeconds(10))
-            return;
-        _lastTriggerAt = DateTime.UtcNow;
-
-        _logger.LogCritical("HONEYPOT TRIGGERED: {Path} ({Type})", e.FullPath, e.ChangeType);
-
-        // 1. Kill the ransomware at the root
-        var killed = await _guard.TryKillRansomwareAsync();
-
-        // 2. Build a high-severity threat assessment
-        var fileName = Path.GetFileName(e.FullPath);
-        var suffix = killed.AnyKilled
-            ? $" Norvivex heeft het verdachte proces '{string.Join(", ", killed.KilledProcesses)}' direct gestopt."
-            : "";
-
-        var assessment = new ThreatAssessment
+        // Watchers raise their events on thread-pool threads, so the throttle is checked and set
+        // under one lock.
+        lock (_triggerLock)
         {
-            Id = Guid.NewGuid().ToString(),
-            Severity = ThreatSeverity.Critical,
-            Category = ThreatCategory.RansomwareHeuristic,
-            Score = 100,
-            ProcessName = killed.AnyKilled ? killed.KilledProcesses[0] : "Onbekend proces",
-            ProcessPath = e.FullPath,
-            AttemptedAction = $"Lokbestand '{fileName}' werd aangeraakt — typisch ransomware-gedrag",
-            HumanExplanation = $"Norvivex's lokbestand '{fileName}' is gewijzigd. Echte malware probeert altijd zulke bestanden eerst — een normaal programma zou dit nooit doen.{suffix}",
-            Indicators = new List<string>
-            {
-                $"Honingpot bestand gewijzigd: {fileName}",
-                "Gedrag past bij ransomware-patroon",
-            },
-        };
+            if (DateTime.UtcNow - _lastTriggerAt < TimeSpan.FromSeconds(10))
+                return;
+            _lastTriggerAt = DateTime.UtcNow;
+        }
 
-        // 3. Notify the GUI
-        await _pipe.BroadcastAsync(new IPCMessage
+        // An exception escaping this async void handler would end the service.
+        try
         {
-            Type = "THREAT_DETECTED",
-            Payload = new ThreatEvent
+            _logger.LogCritical("HONEYPOT TRIGGERED: {Path} ({Type})", e.FullPath, e.ChangeType);
+
+            // 1. Kill the ransomware at the root
+            var killed = await _guard.TryKillRansomwareAsync();
+
+            // 2. Build a high-severity threat assessment
+            var fileName = Path.GetFileName(e.FullPath);
+            var suffix = killed.AnyKilled
+                ? $" Norvivex heeft het verdachte proces '{string.Join(", ", killed.KilledProcesses)}' direct gestopt."
+                : "";
+
+            var assessment = new ThreatAssessment
             {
-                Id = assessment.Id,
-                Assessment = assessment,
-                Process = new ProcessEvent
+                Id = Guid.NewGuid().ToString(),
+                Severity = ThreatSeverity.Critical,
+                Category = ThreatCategory.RansomwareHeuristic,
+                Score = 100,
+                ProcessName = killed.AnyKilled ? killed.KilledProcesses[0] : "Onbekend proces",
+                ProcessPath = e.FullPath,
+                AttemptedAction = $"Lokbestand '{fileName}' werd aangeraakt — typisch ransomware-gedrag",
+                HumanExplanation = $"Norvivex's lokbestand '{fileName}' is gewijzigd. Echte malware probeert altijd zulke bestanden eerst — een normaal programma zou dit nooit doen.{suffix}",
+                Indicators = new List<string>
                 {
-                    Pid = 0,
-                    Name = killed.AnyKilled ? killed.KilledProcesses[0] : "honeypot-trigger",
-                    FilePath = e.FullPath,
-                    StartTime = DateTime.UtcNow
+                    $"Honingpot bestand gewijzigd: {fileName}",
+                    "Gedrag past bij ransomware-patroon",
+                },
+            };
+
+            // 3. Notify the GUI
+            await _pipe.BroadcastAsync(new IPCMessage
+            {
+                Type = "THREAT_DETECTED",
+                Payload = new ThreatEvent
+                {
+                    Id = assessment.Id,
+                    Assessment = assessment,
+                    Process = new ProcessEvent
+                    {
+                        Pid = 0,
+                        Name = killed.AnyKilled ? killed.KilledProcesses[0] : "honeypot-trigger",
+                        FilePath = e.FullPath,
+                        StartTime = DateTime.UtcNow
+                    }
                 }
-            }
-        });
+            });
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Honeypot alert for {Path} failed", e.FullPath);
+        }
 
         // 4. Re-apply hidden flag if the file still exists
         try

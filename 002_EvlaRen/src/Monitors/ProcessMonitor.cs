@@ -146,7 +146,8 @@ public class ProcessMonitor : IDisposable
                     // Handlers run in sequence and are awaited here, so a slow handler delays all
                     // queued events.
                     if (assessment.Severity == ThreatSeverity.Critical && CriticalThreatDetected != null)
-                        await CriticalThreatDetected(assessment, evt);
+                        foreach (var handler in CriticalThreatDetected.GetInvocationList().Cast<Func<ThreatAssessment, ProcessEvent, Task>>())
+                            await handler(assessment, evt);
                 }
             }
             catch (Exception ex)
@@ -169,6 +170,7 @@ public class ProcessMonitor : IDisposable
                 .Take(50)
                 .Select(p =>
                 {
+                    using var _ = p;
                     try
                     {
                         return (object)new

@@ -73,11 +73,15 @@ public class RegistryMonitor : IDisposable
             _session.EnableKernelProvider(
                 KernelTraceEventParser.Keywords.Registry);
 
+            // A value write names its key and value apart; the value is joined to the key path so
+            // a Run entry or AppInit_DLLs shows in the path the rules below read.
             _session.Source.Kernel.RegistrySetValue += data =>
-                HandleEventAsync(data.ProcessID, data.ProcessName, data.KeyName, "write");
+                HandleEventAsync(data.ProcessID, data.ProcessName, $@"{data.KeyName}\{data.ValueName}", "write")
+                    .ContinueWith(t => _logger.LogError(t.Exception, "Registry event failed"), TaskContinuationOptions.OnlyOnFaulted);
 
             _session.Source.Kernel.RegistryCreate += data =>
-                HandleEventAsync(data.ProcessID, data.ProcessName, data.KeyName, "create");
+                HandleEventAsync(data.ProcessID, data.ProcessName, data.KeyName, "create")
+                    .ContinueWith(t => _logger.LogError(t.Exception, "Registry event failed"), TaskContinuationOptions.OnlyOnFaulted);
 
             ct.Register(() => _session?.Dispose());
             _session.Source.Process(); // blocks
@@ -238,7 +242,7 @@ public class RegistryMonitor : IDisposable
         _alertCooldown[cooldownKey] = now;
 
         string? filePath = null;
-        try { filePath = System.Diagnostics.Process.GetProcessById(pid).MainModule?.FileName; }
+        try { using var process = System.Diagnostics.Process.GetProcessById(pid); filePath = process.MainModule?.FileName; }
         catch { }
 
         var assessment = new ThreatAssessment

@@ -75,9 +75,9 @@ public class StartupMonitor
                     var fullKey = $"{hive.Name}\\{keyPath}\\{valueName}";
                     var currentValue = key.GetValue(valueName)?.ToString() ?? "";
 
-                    if (!_knownStartupEntries.TryGetValue(fullKey, out var previousValue))
+                    if (!_knownStartupEntries.TryGetValue(fullKey, out var previousValue) || previousValue != currentValue)
                     {
-                        // New startup entry detected
+                        // New startup entry, or a known one now pointing at another program
                         _logger.LogWarning("New startup entry: {Key} = {Value}", fullKey, currentValue);
 
                         var evt = new ThreatEvent
