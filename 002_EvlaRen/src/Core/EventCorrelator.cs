@@ -325,7 +325,8 @@ internal class ProcessChainNode
         {
             // Events that have aged out of the window are dropped, so a long-running process does
             // not pile them up.
-            _events.RemoveAll(e => e.Timestamp <= DateTime.UtcNow - Window);
+            var cutoff = DateTime.UtcNow - Window;
+            _events.RemoveAll(e => e.Timestamp <= cutoff);
             _events.Add(evt);
         }
     }
