@@ -1,7 +1,7 @@
 // Stand-in for the AMSI host (amsi.dll), which exists on Windows only. It does AMSI's part and
 // no more: it hands a script file to SolviLorProvider through IAntimalwareProvider.Scan and
 // prints the result.
-// Usage: dotnet run --project 001_SolviLor/example -- <script file>
+// Usage: dotnet run --project SolviLor/example -- <script file>
 using SolviLor;
 using SolviLor.Example;
 
