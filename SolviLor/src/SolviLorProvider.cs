@@ -127,17 +127,17 @@ public sealed class SolviLorProvider : IAntimalwareProvider
         ulong size = 0;
         // This is unmanaged scratch space for GetAttribute to write into. The finally block frees
         // it even if the COM call throws.
-        var discardPtr = Marshal.AllocHGlobal(sizeof(ulong));
+        var sizePtr = Marshal.AllocHGlobal(sizeof(ulong));
         try
         {
             // A size counts only if the call returned 0 and wrote a full 8 bytes. Otherwise 0 is
             // returned, which callers treat as empty content.
-            if (stream.GetAttribute(AmsiAttribute.ContentSize, sizeof(ulong), discardPtr, out var retSize) is 0 && retSize >= sizeof(ulong))
-                size = unchecked((ulong)Marshal.ReadInt64(discardPtr));
+            if (stream.GetAttribute(AmsiAttribute.ContentSize, sizeof(ulong), sizePtr, out var retSize) is 0 && retSize >= sizeof(ulong))
+                size = unchecked((ulong)Marshal.ReadInt64(sizePtr));
         }
         finally
         {
-            Marshal.FreeHGlobal(discardPtr);
+            Marshal.FreeHGlobal(sizePtr);
         }
 
         return size;

@@ -88,7 +88,7 @@ public class ThreatEngine
         }
 
         // ── 2. Gecombineerde scoring (snel, geen I/O) ────────────────────────
-        score += IsSuspiciousPath(process.FilePath, indicators);
+        score += CheckSuspiciousPath(process.FilePath, indicators);
         score += CheckCommandLine(process.CommandLine, indicators);
         score += CheckLolbin(process.Name, process.CommandLine, indicators);
         score += CheckParentRelationship(process.Name, process.ParentPid, indicators);
@@ -237,7 +237,7 @@ public class ThreatEngine
 
     // ── Privé analysemethoden ─────────────────────────────────────────────────
 
-    private static int IsSuspiciousPath(string? path, List<string> indicators)
+    private static int CheckSuspiciousPath(string? path, List<string> indicators)
     {
         if (string.IsNullOrEmpty(path)) return 0;
         var score = 0;
