@@ -6,7 +6,7 @@ namespace SolviLor;
 /// The CLSID is kept in one constant so the attribute and any registration code that reads
 /// ProviderClsid always agree.
 /// </summary>
-[GuidAttribute(SolviLorProvider.ProviderClsid)]
+[Guid(SolviLorProvider.ProviderClsid)]
 [ClassInterface(ClassInterfaceType.None)]
 [ComVisible(true)]
 public sealed class SolviLorProvider : IAntimalwareProvider

@@ -46,7 +46,7 @@ public class QuarantineManager
             // block moving the file.
             using (var source = File.OpenRead(filePath))
             {
-                originalHash = System.Convert.ToHexString(
+                originalHash = Convert.ToHexString(
                     await SHA256.HashDataAsync(source));
             }
 

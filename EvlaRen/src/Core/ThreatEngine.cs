@@ -48,7 +48,7 @@ public class ThreatEngine
         var score = 0;
 
         // ── 1. Hash check eerst (snel, lokale lijst) ────────────────────────
-        System.Threading.Tasks.Task<(bool found, string? label)>? cloudTask = null;
+        Task<(bool found, string? label)>? cloudTask = null;
         // The hash check and cloud lookup run only for an existing file; an unreadable file
         // silently skips both.
         if (!string.IsNullOrEmpty(process.FilePath) && File.Exists(process.FilePath))

@@ -63,7 +63,7 @@ public class AmsiPipeServer
             // Protocol: 4-byte length prefix + UTF-8 JSON payload
             var lenBuf = new byte[4];
             int bytesRead;
-            if ((bytesRead = await server.ReadAtLeastAsync(lenBuf, 4, false, ct)) < 4) return;
+            if (await server.ReadAtLeastAsync(lenBuf, 4, false, ct) < 4) return;
 
             int msgLen = BitConverter.ToInt32(lenBuf);
             if (msgLen <= 0 || msgLen > 65536) return;
