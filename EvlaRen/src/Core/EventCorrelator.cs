@@ -30,7 +30,7 @@ public class EventCorrelator
     private readonly SecurityEventBus _bus;
 
     // Time window to stitch together related events
-    private static readonly TimeSpan EventWindow = TimeSpan.FromMinutes(10);
+    internal static readonly TimeSpan EventWindow = TimeSpan.FromMinutes(10);
 
     // Only send to AI if combined chain score exceeds this
     private const int ScoreThreshold = 100;
@@ -302,10 +302,7 @@ public class EventCorrelator
 /// <summary>Represents one process in the attack chain with its recent security events.</summary>
 internal class ProcessChainNode
 {
-    /// <summary>
-    /// This must match EventWindow in EventCorrelator, which is not referenced here.
-    /// </summary>
-    private static readonly TimeSpan Window = TimeSpan.FromMinutes(10);
+    private static readonly TimeSpan Window = EventCorrelator.EventWindow;
 
     public int    Pid         { get; }
     public string ProcessName { get; }
