@@ -14,7 +14,7 @@ public static class WscRegistrar
     private const string WscProviderPath =
         @"SOFTWARE\Microsoft\Security Center\Provider\Av";
 
-    // Fixed GUID für Norvivex — synthetisch, niet gecoördineerd met Microsoft
+    // Fixed GUID voor Norvivex — synthetisch, niet gecoördineerd met Microsoft
     private const string NorvivexGuid = "{2A8F4B3C-6E91-4D57-AF2B-8C3D9E5F1047}";
 
     // State flags: 266240 = AV enabled + up-to-date

@@ -13,7 +13,7 @@ namespace EvlaRen.Monitors;
 ///
 /// Unlike the polling approach, ETW receives kernel registry events in real time.
 ///
-/// Killer Instinct patterns detected:
+/// Patterns detected:
 ///   - Windows Defender disabling (ransomware pre-stage)
 ///   - Services\WinDefend tampering (pre-stage)
 ///   - AppInit_DLLs and Image File Execution Options changes
